@@ -96,6 +96,8 @@ public sealed class NotificationPreferences {
     public bool LauncherWindows { get; set; } = true;
     public bool GameWindows { get; set; } = true;
     public bool MessageWindows { get; set; } = true;
+    /// <summary>Kept with the other choices; the settings dialog carries it over unchanged.</summary>
+    public bool GlobalNotices { get; set; } = true;
     /// <summary>
     /// Keys without the "launcher:" or "game:" prefix fall under message windows; Enabled off
     /// silences all three.
@@ -109,6 +111,17 @@ public sealed class NotificationPreferences {
         try { return JsonSerializer.Deserialize<NotificationPreferences>(File.ReadAllText(FilePath)) ?? new(); }
         catch { return new(); }
     }
+}
+
+/// <summary>
+/// Stores the Message Centre preferences. Saves run off the UI thread; closing waits for the last
+/// one so a change made just before exit is not lost.
+/// </summary>
+public sealed class NoticeController {
+    Task saving = Task.CompletedTask;
+    public Task InitializeAsync() => saving;
+    public Task UpdatePreferencesAsync(NotificationPreferences preferences) => saving = Task.Run(() => SafeFiles.AtomicJson(NotificationPreferences.FilePath, preferences));
+    public ValueTask CloseAsync() => new(saving);
 }
 
 public sealed record SavedTransfer(string GameId, string Parent, string Archive, AutomaticGameUpdate Target, bool Verify = false, string? Language = null, string? Destination = null);

@@ -231,4 +231,17 @@ public sealed class AngelicaArchive : IDisposable
         var g=footer.ToArray();if(game=="swordsman-reborn")BinaryPrimitives.WriteUInt64LittleEndian(g.AsSpan(4),0x49AB7F1D33C3EDD7UL);else if(wide)BinaryPrimitives.WriteUInt64LittleEndian(g.AsSpan(8),0xFFFFFFFFA893746EUL);else BinaryPrimitives.WriteUInt32LittleEndian(g.AsSpan(8),12u^key);
         BinaryPrimitives.WriteUInt32LittleEndian(g.AsSpan(g.Length-8),0);output.Write(header);output.Write(g);output.Flush();
     }
+    public AngelicaArchive(byte[] content) => throw new NotImplementedException();
+    public AngelicaArchiveNode Root => throw new NotImplementedException();
+}
+
+/// <summary>One index record: the decoded record bytes with its data offset, size and stored size.</summary>
+public sealed record PckEntry(string Name, byte[] Record, long Offset, uint Size, uint Stored);
+
+public sealed class AngelicaArchiveNode
+{
+    public IEnumerable<AngelicaArchiveNode> Descendants => throw new NotImplementedException();
+    public int Type => throw new NotImplementedException();
+    public string Name => throw new NotImplementedException();
+    public byte[] Read() => throw new NotImplementedException();
 }

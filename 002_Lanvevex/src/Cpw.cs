@@ -144,6 +144,6 @@ internal sealed class CpwDownloadProgress
             " (" + active.Count + ")", active.Values.Sum(v => v.Done),
             active.Values.All(v => v.Total > 0) ? active.Values.Sum(v => Math.Max(v.Done, v.Total)) : 0,
             true, false, "bytes",
-            localPatch ? TransferStage.ApplyingPatch : TransferStage.DownloadingFull, received));
+            localPatch ? TransferStage.Patching : TransferStage.Downloading, received));
     }
 }

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Lanvevex.UpdateCore;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -211,7 +210,7 @@ public partial class GameLibrary:UserControl{
  static async Task<PlatformNews[]> FetchNews(string url)=>LauncherNews.Parse(await newsClient.GetStringAsync(url),url);
  async void RefreshNews(GameProfile game)
  {
-  var fallback=PlatformPresentation.NewsUrl(game.Id);
+  var fallback=NewsUrl(game.Id);
   try
   {
    EmptyNews.ToolTip=L.T("Loading news…");
@@ -311,7 +310,7 @@ public partial class GameLibrary:UserControl{
  void PrimaryAction(object sender,RoutedEventArgs e)
  {
   if(operationBusy&&!Host.CanLaunchGame(SelectedGame))return;
-  if(HasCurrentProof()){Host.LaunchSelectedGame();return;}
+  if(HasCurrentProof()){Host.LaunchGame();return;}
   // Missing client or missing language files lead to installation. Without a verification record
   // the client is verified; with one it is updated.
   if(SelectedGame is {} game&&(SelectedRoot==null||GameCatalog.Executable(game,SelectedRoot)==null||(JdLanguages.Supports(game)&&(BaseRoot==null||!JdLanguages.Installed(game,BaseRoot,SelectedLanguage??"en-US")))))UpdateClient(sender,e);else if(!HasVerificationRecord())VerifyClient(sender,e);else UpdateClient(sender,e);
@@ -321,8 +320,8 @@ public partial class GameLibrary:UserControl{
  /// <summary>Report progress for a game even when its installation is not visible in the main panel.</summary>
  public void ShowOperation(GameProfile game,TransferStage stage,double? percent)
  {
-  // No percentage is shown for the cleaning, finalizing and completed stages.
-  if(game==null)return;string text=L.T(TransferStages.Label(stage))+(percent.HasValue&&stage is not (TransferStage.Cleaning or TransferStage.Finalizing or TransferStage.Completed)?$" {percent:0}%":"");
+  // No percentage is shown for the cleaning, finalizing and complete stages.
+  if(game==null)return;string text=L.T(TransferStages.Label(stage))+(percent.HasValue&&stage is not (TransferStage.Cleaning or TransferStage.Finalizing or TransferStage.Complete)?$" {percent:0}%":"");
   game.LibraryStatus=text;
   if(SelectedGame?.Id==game.Id&&operationBusy){HeroAction.Content=PlayButton.Content=L.T(TransferStages.Label(stage));
   ClientStatus.Text=game.LibraryStatus;}
@@ -335,7 +334,6 @@ public partial class GameLibrary:UserControl{
  void ShowGameSettings(object sender,RoutedEventArgs e){Host.CloseNavigationPanels();GameActionTabs.SelectedIndex=0;ToolsDrawer.Visibility=Visibility.Visible;}
  void ShowAdvancedSettings(object sender,RoutedEventArgs e){Host.CloseNavigationPanels();GameActionTabs.SelectedIndex=1;ToolsDrawer.Visibility=Visibility.Visible;}
  void SwitchNetworkAccount(object sender,RoutedEventArgs e)=>Host.ShowAccounts();
- void OpenPlatformSettings(object sender,RoutedEventArgs e)=>Host.ShowLauncherSettings();
  void ShowMore(object sender,RoutedEventArgs e)
  {
   var menu=MoreButton.ContextMenu;MainWindow.TranslateMenu(menu);menu.PlacementTarget=MoreButton;menu.Placement=System.Windows.Controls.Primitives.PlacementMode.Top;menu.IsOpen=true;
@@ -659,7 +657,7 @@ public partial class GameLibrary:UserControl{
    return false;
   var url=SelectedPatchSource;Host.Report("Checking whether the client is up to date...");
   // An empty patch source means the client cannot be confirmed, so Play is blocked.
-  try{var configuration=string.IsNullOrEmpty(url)?null:SelectedConfiguration;if(configuration==null)throw new IOException("Cannot confirm the latest client version. Play is unavailable until the patch server can be checked.");await Task.Run(()=>ClientReadiness.RequireCurrent(game,configuration,root,url));return true;}
+  try{var configuration=string.IsNullOrEmpty(url)?null:SelectedConfiguration;if(configuration==null)throw new IOException("Cannot confirm the latest client version. Play is unavailable until the patch server can be checked.");await Task.Run(()=>ClientReadiness.RequireCurrent(game,configuration,root,url,CancellationToken.None));return true;}
   catch(Exception x){Host.Report(x is NetworkFailure||x is IOException&&x.Message=="Client is not confirmed up to date. Run Verify & repair client before playing."?x.Message:"Cannot confirm the latest client version. Play is unavailable until the patch server can be checked.");return false;}
  }
  void Info(bool checkVersion=true)
@@ -774,7 +772,7 @@ public partial class GameLibrary:UserControl{
   if(SelectedBranch.Id!="live"){InstallBranch(sender,e);return;}
   if(SelectedGame?.Id=="jd-reborn"&&SelectedLanguage!="en-US"){InstallJdLanguage(sender,e);return;}
   if(!StoreSources())return;if(GameCatalog.ArchiveSource(SelectedGame!)==""){Host.Report("Full client download is not available for this game yet.");return;}
-  var folder=new OpenFolderDialog{Title=L.T("Choose an empty installation folder")};if(folder.ShowDialog()!=true)return;Host.EnqueueInstallation(SelectedGame!,folder.FolderName);
+  var folder=new OpenFolderDialog{Title=L.T("Choose an empty installation folder")};if(folder.ShowDialog()!=true)return;Host.EnqueueInstallation(SelectedGame!,folder.FolderName,null);
  }
  void ImportClient(object sender,RoutedEventArgs e){
   var archive=new OpenFileDialog{Title=L.T("Select a full client archive"),Filter=L.T("Client archives")+"|*.rar;*.zip"};if(archive.ShowDialog()!=true)return;
@@ -835,7 +833,7 @@ public partial class GameLibrary:UserControl{
   if(SelectedGame is not {} game||SelectedRoot is not {} root){Host.Report("Choose an installed client first.");return;}
   // Configuration and the compaction setting are captured before the file dialog, so later
   // selection changes do not affect the patch.
-  var config=SelectedConfiguration;
+  CpwGame config;try{config=SelectedConfiguration;}catch(Exception x){Host.Report(x.Message);return;}
   var autoCompact=Settings.AutoCompact;
   var picker=new OpenFileDialog{Title=L.T("Choose a manual CPW patch"),Filter=L.T("Manual CPW patch")+"|*.zup;*.zip"};
   if(picker.ShowDialog()!=true)return;
@@ -857,5 +855,4 @@ public partial class GameLibrary:UserControl{
  /// Maintenance is then refused rather than allowed.
  /// </summary>
  public static bool IsRunning(GameProfile g,string root){foreach(var exe in g.Executables){var path=SafeFiles.Under(root,exe);foreach(var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe))){using(process){try{if(string.Equals(process.MainModule?.FileName,path,StringComparison.OrdinalIgnoreCase))return true;}catch{return true;}}}}return false;}
- void PlaySelected(object sender,RoutedEventArgs e)=>Host.LaunchSelectedGame();
 }

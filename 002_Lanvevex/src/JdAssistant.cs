@@ -30,10 +30,11 @@ namespace Lanvevex
     }
 
     /// <summary>
-    /// Record value equality lets the panel compare old and new player lists item by item.
-    /// ClassName is left empty here and filled in by RefreshNearby.
+    /// One class filter choice; Members are the class ids it covers.
     /// </summary>
-    public sealed record JdNearbyPlayer(int RoleId, string Name, int ClassId, float Distance, string ClassName = "");
+    public sealed record JdTargetClass(int Id, string Name, int[] Members);
+
+    public sealed record JdTargetCandidate(int Id, string Name, long Address, bool IsMonster, int InstanceId);
 
     public sealed partial class JdAssistantPanel : Border
     {

@@ -65,14 +65,14 @@ public sealed partial class JdAssistantPanel : Border
     readonly ComboBox petEffect=new(){Name="PetEffect",MinWidth=140},skillChoice=new(){Name="SkillChoice",MinWidth=260},skillCharm=new(){Name="SkillCharm",MinWidth=260,MaxDropDownHeight=260};
     readonly TabControl tabs=new(){Background=Brushes.Transparent,BorderThickness=new Thickness(0)};
     readonly CheckBox savedTargetsOnly=new(){Name="SavedTargetsOnly",Content="Target saved players only"};
-    readonly Dictionary<string,JdStarItem>summaryStarReferences=new();
+    Dictionary<string,JdStarItem>summaryStarReferences=new();
     JdPresetGate presetGate=new(null);
     int selectedSkill=8859;
     string skillRuntimeStatus="",inventoryLanguage="",wardrobeLanguage="",titlesLanguage="",skillsLanguage="",cardLanguage="";
-    JdTargetClass[]targetClasses=[];
+    IReadOnlyList<JdTargetClass>targetClasses=[];
     Dictionary<int,string>targetClassNames=new();
     string classLayoutKey="";
-    readonly Dictionary<int,string>activeStarReferences=new();
+    Dictionary<int,string>activeStarReferences=new();
     StarGroup[]starGroups=[];
     /// <summary>
     /// Star references are matched exactly and case-sensitively, independent of culture.
@@ -81,7 +81,7 @@ public sealed partial class JdAssistantPanel : Border
     Dictionary<int,StarGroup[]>starGroupsByGrade=new();
     Dictionary<int,string>starChoiceSelection=new();
     Dictionary<string,string>starDescriptions=new();
-    readonly Dictionary<int,string>starSkillNames=new();
+    IReadOnlyDictionary<int,string>starSkillNames=new Dictionary<int,string>();
     int starChoiceRevision=-1;
     string starCatalogLanguage="";
     readonly Func<JdStarPlan,Task<string>>? applyStarPlan;

@@ -11,14 +11,6 @@ public sealed partial class JdAssistantPanel : Border
     private JdBuffCatalog? buffCatalog;
     private IReadOnlyList<JdActiveBuff>? selfBuffs;   // null отличает снимок от пустого списка
     private long? selfBuffClock;                      // серверное время для таймеров
-    private readonly ListBox buffCatalogList = new() { Height = 150 };
-    private readonly ListBox trackedBuffList = new() { Height = 110 };
-    private readonly ListBox activeBuffList = new() { Height = 120 };
-    private readonly TextBox buffSearch = Box();
-    private readonly CheckBox buffHudEnabled = new() { Content = "Прозрачный HUD баффов на экране" };
-    private readonly CheckBox essentialBuffs = new() { Content = "Показывать только главные баффы из игры" };
-    private readonly TextBlock buffDetail = Text("");
-    private readonly TextBlock buffState = Text("");
 
     /// <summary>
     /// True only after a snapshot has arrived and at least one tracked buff is shown.

@@ -46,7 +46,7 @@ public sealed class JdGearExecutor
             EnsureActive(character);
             // Process memory is opened only for the parts the plan uses. Each handle is disposed
             // when Apply returns.
-            using var petMemory = plan.PetEffect == JdPetEffect.Keep ? null : new JdProcessMemory(process.Id);
+            using var petMemory = plan.PetEffect == JdPetEffect.NoChange ? null : new JdProcessMemory(process.Id);
             var petReader = petMemory == null ? null : new JdPetEffectReader(petMemory, process.MainModule!.BaseAddress.ToInt64());
             JdPetEffectState? originalPet = null;
             // The pet state is captured before any swap, because the pet executor receives it as

@@ -8,6 +8,7 @@ public static class JdMainProfile {
     public const string Sha256 = "E8DB60B5EAE8708028F3E34AB0BBAFD4EB8239139325630D17666D35FB0BC981";
     public const string ChineseSha256 = "877B2FBF679D2D656742C92BE873F48BB546AFB3C7743AFED8D2E912324CE391";
     public const long GamePointerRva = 0x15fabf0;
+    public const string GameId = "jd-reborn";
     public static bool SupportsHash(string hash) => string.Equals(hash, Sha256, StringComparison.OrdinalIgnoreCase)
         || string.Equals(hash, ChineseSha256, StringComparison.OrdinalIgnoreCase);
     /// <summary>

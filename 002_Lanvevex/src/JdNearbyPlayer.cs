@@ -17,3 +17,5 @@ public sealed record JdNearbyPlayer(
     public string Label
         => $"{Name} ({RoleId}) · {(ClassName.Length==0?"#"+ClassId:ClassName)} · {Distance:0.0}";
 }
+public enum JdRadarRelation { Unknown }
+public sealed record JdRadarCompanion(int TemplateId, string Name, double Distance, bool IsSummon);

@@ -16,10 +16,15 @@ public sealed class JdGearPlan : JdPresetPlan
     public override string DisplayName => TriggerSkillId is { } skill ? Name + "  [" + (string.IsNullOrWhiteSpace(TriggerSkillName) ? "#" + skill : TriggerSkillName) + "]" : base.DisplayName;
     public string Notes { get; set; } = "";
     public int? StatTitleId { get; set; }
-    public JdPetEffect? PetEffect { get; set; }
+    public JdPetEffect PetEffect { get; set; }
     public Dictionary<int, int> WardrobeStats { get; set; } = new();
     public Dictionary<string, string> Equipment { get; set; } = new();
 }
 public sealed class JdStarPlan : JdPresetPlan { public Dictionary<int, string> Slots { get; set; } = new(); }
 public sealed class JdCardPlan : JdPresetPlan { public Dictionary<int, string> Slots { get; set; } = new(); }
 public sealed class JdSkillCharmRule { public bool Enabled { get; set; } public int SkillId { get; set; } = 8859; public string CharmKey { get; set; } = ""; }
+/// <summary>
+/// Cast to and from the pet effect combo box index, so the items must follow this order; NoChange
+/// (0) is also a new plan's value.
+/// </summary>
+public enum JdPetEffect { NoChange }

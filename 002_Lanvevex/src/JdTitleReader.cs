@@ -95,3 +95,5 @@ public sealed class JdTitleReader
         catch (OverflowException) { return false; }
     }
 }
+public sealed record JdStatTitle(int Id, string Name);
+public sealed record JdTitleSnapshot(int CurrentStatId, int CosmeticId, IReadOnlyList<JdStatTitle> Titles);

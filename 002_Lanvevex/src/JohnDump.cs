@@ -27,5 +27,6 @@ public enum TransferStage
     Paused,
     Complete,
     Failed,
-    Cancelled
+    Cancelled,
+    Finalizing
 }

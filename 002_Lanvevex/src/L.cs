@@ -117,7 +117,7 @@ public static class L
         if (string.IsNullOrEmpty(text) || text.Length > 16384) return text ?? "";
         try { return Translate(text); } catch (RegexMatchTimeoutException) { return text; }
     }
-    static string Translate(string text)
+    internal static string Translate(string text)
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
         if (strings.TryGetValue(text, out var exact)) return exact;

@@ -73,7 +73,7 @@ public static class LowSpecGfx
             var files = new Dictionary<string, string> { [Archive] = original };
             if (state.OriginalContinuationHash != null) files[Continuation] = originalContinuation;
             // Put the checked original image back before deleting its crash record.
-            CpwTransaction.Apply(root, files, remove: state.OriginalContinuationHash != null
+            CpwTransaction.Apply(root, files, deleted: state.OriginalContinuationHash != null
                 ? [] : [Continuation], progress: progress);
             File.Delete(Marker(root));
             progress.Report(new("Original graphics restored", 1, 1));
@@ -94,7 +94,7 @@ public static class LowSpecGfx
         byte[] version;
         // The version comes from config/element/version.sw when that file exists, otherwise from
         // the version.sw entry inside the installed archive.
-        using (var existing = new AngelicaArchive(current, game.Id, 936, password: false, extended: false))
+        using (var existing = new AngelicaArchive(current, game.Id, 936, allowConcurrentWriter: false, allowDuplicateVersions: false))
         {
             var local = SafeFiles.Under(root, "config/element/version.sw");
             version = File.Exists(local) ? await File.ReadAllBytesAsync(local, ct)
@@ -121,12 +121,12 @@ public static class LowSpecGfx
             try
             {
                 package = new AngelicaArchive(download, "jd-reborn",
-                    936, password: false, extended: true);
+                    936, allowConcurrentWriter: false, allowDuplicateVersions: true);
             }
             catch (InvalidDataException)
             {
                 package = new AngelicaArchive(download, "jd-classic",
-                    936, password: false, extended: true);
+                    936, allowConcurrentWriter: false, allowDuplicateVersions: true);
             }
             using (package)
             {
@@ -157,15 +157,15 @@ public static class LowSpecGfx
                 // the installed game's settings rather than the download's.
                 var seed = Path.Combine(job, "seed.pck");
                 using (var original = new AngelicaArchive(current, game.Id, 936,
-                    password: false, extended: false)) original.CreateEmpty(seed);
+                    allowConcurrentWriter: false, allowDuplicateVersions: false)) original.CreateEmpty(seed);
                 var ready = Path.Combine(job, "ready.pck");
                 using (var empty = new AngelicaArchive(seed, game.Id, 936,
-                    password: false, extended: false))
+                    allowConcurrentWriter: false, allowDuplicateVersions: false))
                     await empty.Rebuild(ready, replacements, ct);
                 // The result is reread with the installed game's settings and its marker bytes are
                 // compared before any live file is touched.
                 using (var written = new AngelicaArchive(ready, game.Id, 936,
-                    password: false, extended: false))
+                    allowConcurrentWriter: false, allowDuplicateVersions: false))
                     if (!written.Entries.TryGetValue("version.sw", out var versionEntry)
                     || !(await written.ReadSmall(versionEntry, ct)).SequenceEqual(version))
                         throw new IOException("Graphics version marker mismatch.");
@@ -187,7 +187,7 @@ public static class LowSpecGfx
                 // remains.
                 var readyPkx = Path.ChangeExtension(ready, ".pkx");
                 if (File.Exists(readyPkx)) files[Continuation] = readyPkx;
-                CpwTransaction.Apply(root, files, remove: File.Exists(readyPkx) ? [] : [Continuation],
+                CpwTransaction.Apply(root, files, deleted: File.Exists(readyPkx) ? [] : [Continuation],
                     progress: progress);
                 // Ready is set only after every live file has been replaced.
                 SafeFiles.AtomicJson(Marker(root), state with { Ready = true });

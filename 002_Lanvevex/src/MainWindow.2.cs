@@ -2,62 +2,17 @@ namespace Lanvevex;
 
 public partial class MainWindow : System.Windows.Window
 {
-    private sealed partial class qi
+    /// <summary>
+    /// Carries the game being launched into the elevation callback that GameLaunch.Start calls.
+    /// </summary>
+    private sealed class pz
     {
-        /// <summary>
-        /// Returns the box so the caller can read its state when saving.
-        /// </summary>
-        internal System.Windows.Controls.CheckBox AddOption(string title, bool value)
-        {
-            System.Windows.Controls.CheckBox result = new System.Windows.Controls.CheckBox
-            {
-                Content = title,
-                IsChecked = value,
-                Foreground = System.Windows.Media.Brushes.White,
-                Margin = new System.Windows.Thickness(0.0, 8.0, 0.0, 8.0)
-            };
-            panel.Children.Add(result);
-            return result;
-        }
-
-        internal void Save(object sender, System.Windows.RoutedEventArgs e)
-        {
-            NotificationPreferences value = new NotificationPreferences
-            {
-                Enabled = enabled.IsChecked == true,
-                LauncherWindows = launcher.IsChecked == true,
-                GameWindows = games.IsChecked == true,
-                MessageWindows = messages.IsChecked == true
-            };
-            try
-            {
-                // The file is written first, so the in-memory preferences change only after a
-                // successful save. A failed write leaves them as they were and keeps the dialog
-                // open with the error.
-                SafeFiles.AtomicJson(NotificationPreferences.FilePath, value);
-                dql.noticePreferences = value;
-                // Turning notifications off also hides any toast already showing and clears the
-                // bell highlight.
-                if (!value.Enabled)
-                {
-                    if (dql.noticeToast != null)
-                    {
-                        dql.noticeToast.IsOpen = false;
-                    }
-
-                    dql.MessageBell.Background = System.Windows.Media.Brushes.Transparent;
-                }
-
-                dialog.Close();
-            }
-            catch (System.Exception ex)
-            {
-                System.Windows.MessageBox.Show(dialog, ex.Message, "Cannot save notification settings");
-            }
-        }
+        internal MainWindow dpl = null!;
+        internal GameProfile? game;
+        internal void dpm() => dpl.Status.Text = (game?.Name ?? "The game") + " needs administrator permission. Confirm the Windows prompt to start it.";
     }
 
-    private async void LaunchGame()
+    public async void LaunchGame()
     {
         // Holds the selected game and is handed to the client start call.
         pz launch = new pz { dpl = this };
@@ -156,7 +111,7 @@ public partial class MainWindow : System.Windows.Window
                     return;
                 }
 
-                if (!alreadyRunning && !await Library.ValidateDependencies(showMessage: true))
+                if (!alreadyRunning && !await Library.ValidateDependencies(launching: true))
                 {
                     return;
                 }

@@ -25,8 +25,6 @@ public partial class MainWindow : Window
     {
         Interval = TimeSpan.FromSeconds(10)
     };
-    readonly Dictionary<(int Port, long Pid), AccountClientSession> zoneReaders = new();
-    readonly HashSet<(int Port, long Pid)> zoneCloseRequested = new();
 
     readonly DispatcherTimer automaticTimer = new()
     {

@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using Lanvevex.Compatibility;
-using Lanvevex.UpdateCore;
 using System;
 using System.ComponentModel;
 using System.Net.Http;

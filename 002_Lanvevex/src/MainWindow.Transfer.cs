@@ -66,7 +66,7 @@ public partial class MainWindow
         RetryTransfer.Visibility = stage is TransferStage.Failed or TransferStage.Cancelled && transferRetry is not null ? Visibility.Visible : Visibility.Collapsed;
         DismissTransfer.Visibility = Visibility.Visible;
         Status.Text = TransferOperation.Text;
-        if (transferTitleOverride != "LANVEVEX Launcher") Library.ShowOperation(transferGame ?? retryGame, stage);
+        if (transferTitleOverride != "LANVEVEX Launcher") Library.ShowOperation(transferGame ?? retryGame, stage, null);
     }
     double transferBarValue => TransferBar.Value;
     void ToggleTransferDetails(object sender, RoutedEventArgs e) { TransferDetails.Visibility = TransferDetails.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible; ((ContentControl)DetailsToggle).Content = TransferDetails.Visibility == Visibility.Visible ? "^" : "⌄"; }

@@ -42,18 +42,18 @@ public partial class MainWindow
         var menu = new WinForms.ContextMenuStrip();
         menu.Items.Add(new WinForms.ToolStripMenuItem(ActiveAccount == null ? L.T("No account selected") : string.Format(L.T("Hello, {0}"), ActiveAccount.Name)) { Enabled = false });
         var account = new WinForms.ToolStripMenuItem(L.T("Account")); menu.Items.Add(account);
-        Tray(account.DropDownItems, "Account", () => { RestoreFromTray(); ShowAccounts(); });
-        Tray(account.DropDownItems, "Add Account", () => { RestoreFromTray(); ShowAccounts(); AddAccount(this, new RoutedEventArgs()); }, !busy);
-        Tray(account.DropDownItems, "Switch Account", () => { RestoreFromTray(); ShowAccounts(); });
+        AddTrayItem(account.DropDownItems, "Account", () => { RestoreFromTray(); ShowAccounts(); });
+        AddTrayItem(account.DropDownItems, "Add Account", () => { RestoreFromTray(); ShowAccounts(); AddAccount(this, new RoutedEventArgs()); }, !busy);
+        AddTrayItem(account.DropDownItems, "Switch Account", () => { RestoreFromTray(); ShowAccounts(); });
         var play = new WinForms.ToolStripMenuItem(L.T("Play")); menu.Items.Add(play);
-        foreach (var game in Library.InstalledGames()) Tray(play.DropDownItems, game.Name, () => { RestoreFromTray(); Library.SelectForOperation(game); LaunchSelectedGame(); }, CanLaunchGame(game));
+        foreach (var game in Library.InstalledGames()) AddTrayItem(play.DropDownItems, game.Name, () => { RestoreFromTray(); Library.SelectForOperation(game); LaunchGame(); }, CanLaunchGame(game));
         if (play.DropDownItems.Count == 0) play.DropDownItems.Add(new WinForms.ToolStripMenuItem(L.T("No installed games")) { Enabled = false });
-        Tray(menu.Items, "Message Centre", () => { RestoreFromTray(); ShowMessages(); });
-        Tray(menu.Items, "Open Settings", () => { RestoreFromTray(); ShowLauncherSettings(); });
-        Tray(menu.Items, "Open Launcher", RestoreFromTray);
+        AddTrayItem(menu.Items, "Message Centre", () => { RestoreFromTray(); ShowMessages(); });
+        AddTrayItem(menu.Items, "Open Settings", () => { RestoreFromTray(); ShowLauncherSettings(); });
+        AddTrayItem(menu.Items, "Open Launcher", RestoreFromTray);
         // The flag lasts only for this Close call, so ApproveClose skips the dialog and the
         // hide-to-tray path. The finally block stops a refused close from leaving it set.
-        Tray(menu.Items, "Quit", () => { quitRequested = true; try { Close(); } finally { quitRequested = false; } });
+        AddTrayItem(menu.Items, "Quit", () => { quitRequested = true; try { Close(); } finally { quitRequested = false; } });
         return menu;
     }
     bool ApproveClose(System.ComponentModel.CancelEventArgs e)

@@ -17,37 +17,32 @@ namespace Lanvevex;
 
 public partial class MainWindow : Window
 {
-    readonly System.Collections.Generic.List<AccountClientSession> accountClients = [];
-    readonly DispatcherTimer presenceTimer;
     bool presenceBusy, presenceClosed;
     readonly Dictionary<(int Pid, long StartTicks), AccountClientSession> zoneReaders = [];
     readonly HashSet<(int Pid, long StartTicks)> zoneCloseRequested = [];
-    readonly DispatcherTimer automaticTimer;
-    readonly DispatcherTimer launcherUpdateTimer;
-    readonly CancellationTokenSource automaticLifetime;
     bool automaticStarted, automaticChecking;
     bool closeAfterWork;
     bool launcherHandoff;
     PausableWork? pausedWork;
     internal GameProfile? transferGame;
-    readonly DispatcherTimer backgroundTimer;
     string? backgroundGame;
     int backgroundIndex;
-    readonly ObservableCollection<QueuedTransfer> downloadQueue;
+    readonly ObservableCollection<QueuedTransfer> downloadQueue = new();
     QueuedTransfer? activeQueued;
     bool drainingQueue;
     bool launchingGame;
-    readonly List<Notice> messages;
-    readonly List<(DateTime, string)> activity;
-    string messageFilter;
+    readonly List<Notice> messages = new();
+    readonly List<(DateTime Date, string Event)> activity = new();
+    string messageFilter = "All";
     bool showActivity;
-    readonly HashSet<string> notified;
+    readonly HashSet<string> notified = new();
     Popup? messagePopup;
     Popup? noticeToast;
-    readonly DispatcherTimer noticeTimer;
-    readonly DispatcherTimer toastTimer;
+    readonly DispatcherTimer noticeTimer = new() { Interval = TimeSpan.FromMinutes(5) };
+    readonly DispatcherTimer toastTimer = new() { Interval = TimeSpan.FromSeconds(6) };
     bool pollingNotices;
-    NotificationPreferences noticePreferences;
+    NotificationPreferences noticePreferences = NotificationPreferences.Load();
+    readonly NoticeController noticeController = new();
     const string LauncherPinTarget = "LANVEVEX/Launcher/WindowsUser/PIN";
     bool pinUnlocked;
     bool queueStorageReady, queueStorageFrozen, queueStorageInitialized;
@@ -56,8 +51,8 @@ public partial class MainWindow : Window
     bool refreshingQuickAccounts;
     SavedAccount? pendingQuickAccount;
     bool maintenanceReserved;
-    readonly TransferDisplay transferDisplay;
-    readonly DispatcherTimer transferTick;
+    readonly TransferDisplay transferDisplay = new();
+    readonly DispatcherTimer transferTick = new() { Interval = TimeSpan.FromMilliseconds(500) };
     string? transferTitleOverride;
     string? transferLocation;
     string? transferError;
@@ -72,13 +67,10 @@ public partial class MainWindow : Window
     bool trayInitialized;
     bool windowClosing;
     bool windowClosed;
-    readonly HttpClient http = new();
-    readonly string folder = PlatformPaths.DataFolder; readonly Uri api = new("https://launcher-api.example/api/launcher.php");
-    readonly List<SavedAccount> saved = [];
+    readonly Uri api = new("https://launcher-api.example/api/launcher.php");
     CancellationTokenSource? login;
     bool busy;
-    SavedAccount? activeAccount;
-    string? activeToken; readonly DispatcherTimer validationTimer; bool validating;
+    string? activeToken; bool validating;
     CancellationTokenSource? gameOperation;
     CancellationTokenSource? selfUpdateCancellation;
     bool checkingSelfUpdate, selfUpdateStarted, pendingSelfUpdate;
@@ -252,7 +244,7 @@ public partial class MainWindow : Window
         // job ends, even on failure.
         pausedWork = work;
         PauseTransfer.Visibility = Visibility.Visible;
-        work.Changed += ShowPauseState;
+        work.Changed += ShowWorkState;
         try { return await work.Run(action, ct); }
         finally
         {

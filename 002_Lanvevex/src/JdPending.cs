@@ -1,0 +1,61 @@
+#nullable enable
+namespace Lanvevex;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading.Tasks;
+
+// Declared for their callers only; each body belongs to a later issue.
+
+public sealed partial class JdMainOverlay
+{
+    public JdMainOverlay(int pid, long startTicks, string executable) => throw new NotImplementedException();
+    public void Dispose() => throw new NotImplementedException();
+}
+
+public sealed class JdSessionReader(JdProcessMemory memory, long imageBase)
+{
+    public bool TryReadZone(JdCharacter character, out int zone) => throw new NotImplementedException();
+}
+
+public sealed class JdServerCatalog(string executable)
+{
+    public string? Name(int zone) => throw new NotImplementedException();
+}
+
+public sealed class JdPetEffectState;
+
+public sealed class JdPetEffectReader(JdProcessMemory memory, long imageBase)
+{
+    public bool TryRead(JdCharacter character, out JdPetEffectState? state) => throw new NotImplementedException();
+}
+
+public static class JdPetEffectExecutor
+{
+    /// <summary>True when the pet effect was changed.</summary>
+    public static Task<bool> Apply(Process process, JdCharacter character, JdPetEffectReader reader, JdPetEffect effect,
+        JdPetEffectState original, Action ensureActive, bool restore) => throw new NotImplementedException();
+}
+
+public static class JdTargetPriorities
+{
+    public static JdTargetCandidate? Next(JdTargetPriority priority, IEnumerable<JdNearbyPlayer> players,
+        IReadOnlyList<JdTargetCandidate> monsters, int current) => throw new NotImplementedException();
+}
+
+public static class JdRadarRules
+{
+    public static string Label(JdRadarRelation relation) => throw new NotImplementedException();
+}
+
+public sealed class JdBuffCatalog
+{
+    public IReadOnlyDictionary<int, JdBuffDefinition> Entries => throw new NotImplementedException();
+}
+
+/// <summary>Import and export of tracked buff id lists.</summary>
+public static class JdBuffListShare
+{
+    public static void Apply(JdAssistantSettings settings, bool target, string json) => throw new NotImplementedException();
+    public static string Export(IEnumerable<int> ids) => throw new NotImplementedException();
+}
