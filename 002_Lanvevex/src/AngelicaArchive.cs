@@ -15,7 +15,7 @@ namespace Lanvevex;
 public sealed class AngelicaArchive : IDisposable
 {
     public Dictionary<string, PckEntry> Entries { get; } = new(StringComparer.OrdinalIgnoreCase);
-    private readonly SplitPck stream;
+    private readonly Stream stream;
     private readonly string game;
     private readonly uint key, check;
     private readonly byte[] footer;
@@ -39,6 +39,13 @@ public sealed class AngelicaArchive : IDisposable
     /// </summary>
     public static long Boundary(string game)=>game=="swordsman-reborn"?0xFFFFFF00L:0x7FFFFF00L;
     public AngelicaArchive(string path, string game, int nameEncoding = 936, bool allowConcurrentWriter = false, bool allowDuplicateVersions = false)
+        : this(() => new SplitPck(path, FileMode.Open, Boundary(game),allowConcurrentWriter), path, game, nameEncoding, allowDuplicateVersions) { }
+    /// <summary>
+    /// A client bundle (.pkx beside its .cfg) held in memory, in the jd-reborn layout of the client
+    /// that ships it.
+    /// </summary>
+    public AngelicaArchive(byte[] content) : this(() => new MemoryStream(content, false), "bundle", "jd-reborn", 936, false) { }
+    AngelicaArchive(Func<Stream> open, string path, string game, int nameEncoding, bool allowDuplicateVersions)
     {
         this.game=game; wide=game is "jd-reborn" or "swordsman-reborn"; offsetField=game=="jd-reborn"?264:260;
         key=(uint)(game.StartsWith("jd-")?0xA8937462:0x62A4F9E1);
@@ -48,7 +55,7 @@ public sealed class AngelicaArchive : IDisposable
         // Exception fallbacks make undecodable or unencodable names fail instead of being replaced
         // with substitute characters.
         encoding = Encoding.GetEncoding(nameEncoding, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
-        stream = new SplitPck(path, FileMode.Open, Boundary(game),allowConcurrentWriter);
+        stream = open();
         try {
             var head=new byte[12]; stream.ReadExactly(head); if(U32(head,0)!=(game=="swordsman-reborn"?0x5EDB34F0UL:0x4DCA23EFUL) || (!wide && U32(head,8)!=0x56A089B7UL)) throw new InvalidDataException("Unsupported PCK header.");
             // The header length must equal the combined length of all part files, which catches a
@@ -231,17 +238,43 @@ public sealed class AngelicaArchive : IDisposable
         var g=footer.ToArray();if(game=="swordsman-reborn")BinaryPrimitives.WriteUInt64LittleEndian(g.AsSpan(4),0x49AB7F1D33C3EDD7UL);else if(wide)BinaryPrimitives.WriteUInt64LittleEndian(g.AsSpan(8),0xFFFFFFFFA893746EUL);else BinaryPrimitives.WriteUInt32LittleEndian(g.AsSpan(8),12u^key);
         BinaryPrimitives.WriteUInt32LittleEndian(g.AsSpan(g.Length-8),0);output.Write(header);output.Write(g);output.Flush();
     }
-    public AngelicaArchive(byte[] content) => throw new NotImplementedException();
-    public AngelicaArchiveNode Root => throw new NotImplementedException();
+    /// <summary>
+    /// The entries as a tree: folders (Type 0) and files (Type 1), each named by its path in the
+    /// archive.
+    /// </summary>
+    public AngelicaArchiveNode Root
+    {
+        get
+        {
+            var folders=new Dictionary<string,AngelicaArchiveNode>(StringComparer.OrdinalIgnoreCase){[""]=new("",null,null)};
+            foreach(var entry in Entries.Values) Folder(entry.Name).Children.Add(new(entry.Name,this,entry));
+            return folders[""];
+            AngelicaArchiveNode Folder(string name)
+            {
+                var slash=name.LastIndexOf('/');var parent=slash<0?"":name[..slash];
+                if(!folders.TryGetValue(parent,out var node)) Folder(parent).Children.Add(node=folders[parent]=new(parent,null,null));
+                return node;
+            }
+        }
+    }
 }
 
 /// <summary>One index record: the decoded record bytes with its data offset, size and stored size.</summary>
 public sealed record PckEntry(string Name, byte[] Record, long Offset, uint Size, uint Stored);
 
-public sealed class AngelicaArchiveNode
+public sealed class AngelicaArchiveNode(string name, AngelicaArchive? archive, PckEntry? entry)
 {
-    public IEnumerable<AngelicaArchiveNode> Descendants => throw new NotImplementedException();
-    public int Type => throw new NotImplementedException();
-    public string Name => throw new NotImplementedException();
-    public byte[] Read() => throw new NotImplementedException();
+    internal List<AngelicaArchiveNode> Children { get; } = [];
+    public IEnumerable<AngelicaArchiveNode> Descendants => Children.SelectMany(c => c.Descendants.Prepend(c));
+    public int Type => entry == null ? 0 : 1;
+    public string Name => name;
+    /// <summary>
+    /// Runs the export on the pool, so a caller that blocks here never waits on its own context.
+    /// </summary>
+    public byte[] Read()
+    {
+        using var output = new MemoryStream();
+        Task.Run(() => archive!.Export(entry!, output, CancellationToken.None)).GetAwaiter().GetResult();
+        return output.ToArray();
+    }
 }
