@@ -2,16 +2,8 @@
 namespace Lanvevex;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Threading.Tasks;
 
 // Declared for their callers only; each body belongs to a later issue.
-
-public sealed partial class JdMainOverlay
-{
-    public JdMainOverlay(int pid, long startTicks, string executable) => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
-}
 
 public sealed class JdSessionReader(JdProcessMemory memory, long imageBase)
 {
@@ -21,20 +13,6 @@ public sealed class JdSessionReader(JdProcessMemory memory, long imageBase)
 public sealed class JdServerCatalog(string executable)
 {
     public string? Name(int zone) => throw new NotImplementedException();
-}
-
-public sealed class JdPetEffectState;
-
-public sealed class JdPetEffectReader(JdProcessMemory memory, long imageBase)
-{
-    public bool TryRead(JdCharacter character, out JdPetEffectState? state) => throw new NotImplementedException();
-}
-
-public static class JdPetEffectExecutor
-{
-    /// <summary>True when the pet effect was changed.</summary>
-    public static Task<bool> Apply(Process process, JdCharacter character, JdPetEffectReader reader, JdPetEffect effect,
-        JdPetEffectState original, Action ensureActive, bool restore) => throw new NotImplementedException();
 }
 
 public static class JdTargetPriorities
