@@ -60,10 +60,16 @@ public sealed class ReleaseFixture : IDisposable
     public ReleaseManifest SignRelease(string version, RSA? signer = null)
     {
         var manifest = Manifest(version);
+        File.WriteAllText(Path.Combine(Job, "release.json"), Sign(manifest, signer));
+        return manifest;
+    }
+
+    /// <summary>The signed release document for the manifest.</summary>
+    public string Sign(ReleaseManifest manifest, RSA? signer = null)
+    {
         string payload = JsonSerializer.Serialize(manifest);
         string signature = Convert.ToBase64String((signer ?? key).SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        File.WriteAllText(Path.Combine(Job, "release.json"), JsonSerializer.Serialize(new SignedRelease(payload, signature)));
-        return manifest;
+        return JsonSerializer.Serialize(new SignedRelease(payload, signature));
     }
 
     /// <summary>Writes the plan; its parent pid does not exist, so the helper proceeds at once.</summary>
