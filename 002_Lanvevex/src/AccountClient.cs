@@ -115,13 +115,13 @@ public sealed class NotificationPreferences {
 
 /// <summary>
 /// Stores the Message Centre preferences. Saves run off the UI thread; closing waits for the last
-/// one so a change made just before exit is not lost.
+/// one so a change made just before exit is not lost (a failed one was already shown).
 /// </summary>
 public sealed class NoticeController {
     Task saving = Task.CompletedTask;
     public Task InitializeAsync() => saving;
     public Task UpdatePreferencesAsync(NotificationPreferences preferences) => saving = Task.Run(() => SafeFiles.AtomicJson(NotificationPreferences.FilePath, preferences));
-    public ValueTask CloseAsync() => new(saving);
+    public ValueTask CloseAsync() => new(saving.ContinueWith(_ => { }, TaskScheduler.Default));
 }
 
 public sealed record SavedTransfer(string GameId, string Parent, string Archive, AutomaticGameUpdate Target, bool Verify = false, string? Language = null, string? Destination = null);

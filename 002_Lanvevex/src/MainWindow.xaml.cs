@@ -113,8 +113,7 @@ public partial class MainWindow
     {
         InitializeLauncherUpdateDetection();
         L.Changed += () => { if (messagePopup?.IsOpen == true) messagePopup.Child = BuildMessages(); if (noticeToast?.IsOpen == true) { noticeToast.IsOpen = false; noticeToast.IsOpen = true; } };
-        // The timers stop and the tray icon goes with the window.
-        Closed += (_,_) => { launcherUpdateTimer.Stop(); noticeTimer.Stop(); automaticLifetime.Cancel(); tray?.Dispose(); };
+        Closed += (_,_) => noticeTimer.Stop();
         // Only status texts that have a translation are recorded, and a text already present as a
         // notice detail is skipped. Activity keeps the newest 300 entries: inserting at 0 and
         // removing index 300 drops the oldest.
@@ -196,9 +195,9 @@ public partial class MainWindow
         if(messagePopup!=null)messagePopup.IsOpen=false;
         var dialog=new Window{Owner=this,Title="Notification settings",Width=440,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize,Background=new SolidColorBrush(Color.FromRgb(23,26,33)),Foreground=Brushes.White};
         var panel=new StackPanel{Margin=new Thickness(24)}; var enabled=Check("Enable notifications",noticePreferences.Enabled); panel.Children.Add(new TextBlock{Text="Announce through Windows / tray",Foreground=Brushes.LightGray,Margin=new Thickness(0,16,0,6)}); CheckBox launcher=Check("Launcher updates",noticePreferences.LauncherWindows),games=Check("Game client updates",noticePreferences.GameWindows),messages=Check("Launcher and account messages",noticePreferences.MessageWindows); panel.Children.Add(new TextBlock{Text="Turning off Windows announcements keeps that type in the Message Centre. Disabling notifications stops all new alerts; updates still work.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.LightGray,Margin=new Thickness(0,12,0,12)});
-        // Local preferences change only after the controller accepts them. GlobalNotices is
-        // carried over unchanged.
-        var save=new Button{Content="Save",HorizontalAlignment=HorizontalAlignment.Right}; save.Click+=async(_,_)=>{var preferences=new NotificationPreferences{Enabled=enabled.IsChecked==true,LauncherWindows=launcher.IsChecked==true,GameWindows=games.IsChecked==true,MessageWindows=messages.IsChecked==true,GlobalNotices=noticePreferences.GlobalNotices}; await noticeController.UpdatePreferencesAsync(preferences); noticePreferences=preferences; dialog.Close();}; panel.Children.Add(save); dialog.Content=panel;L.Attach(dialog);dialog.ShowDialog();
+        // Local preferences change only after the controller accepts them; a failed save keeps the
+        // dialog open with the error. GlobalNotices is carried over unchanged.
+        var save=new Button{Content="Save",HorizontalAlignment=HorizontalAlignment.Right}; save.Click+=async(_,_)=>{var preferences=new NotificationPreferences{Enabled=enabled.IsChecked==true,LauncherWindows=launcher.IsChecked==true,GameWindows=games.IsChecked==true,MessageWindows=messages.IsChecked==true,GlobalNotices=noticePreferences.GlobalNotices}; try{await noticeController.UpdatePreferencesAsync(preferences); noticePreferences=preferences; dialog.Close();}catch(Exception x){MessageBox.Show(dialog,x.Message,"Cannot save notification settings");}}; panel.Children.Add(save); dialog.Content=panel;L.Attach(dialog);dialog.ShowDialog();
         // Boxes are added to the panel in the order they are created, so the enable box comes
         // before the Windows heading.
         CheckBox Check(string text,bool? value){var box=new CheckBox{Content=text,IsChecked=value,Foreground=Brushes.White};panel.Children.Add(box);return box;}
