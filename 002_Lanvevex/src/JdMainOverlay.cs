@@ -37,6 +37,8 @@ public sealed partial class JdMainOverlay : IDisposable
     readonly JdConstellationReader constellation;
     readonly JdSkillReader skills;
     readonly JdMonsterTargetReader monsters;
+    readonly JdSessionReader session;
+    readonly JdServerCatalog servers;
     readonly JdGearExecutor gear;
     readonly JdCardExecutor cardExecutor;
     readonly JdStarExecutor starExecutor;
@@ -73,6 +75,8 @@ public sealed partial class JdMainOverlay : IDisposable
         constellation = new(memory, imageBase);
         skills = new(memory, imageBase);
         monsters = new(memory, imageBase);
+        session = new(memory, imageBase);
+        servers = new(executable);
         gear = new(process, characters, new JdInventoryReader(memory, imageBase), Allowed);
         cardExecutor = new(process, characters, new JdCardReader(memory, imageBase), Allowed);
         starExecutor = new(process, characters, new JdStarReader(memory, imageBase), new JdConstellationReader(memory, imageBase), Allowed);
@@ -125,6 +129,12 @@ public sealed partial class JdMainOverlay : IDisposable
         catch (Exception error) { LogException("Item catalog", error); }
         try { skillNames = await Task.Run(() => JdSkillReader.LoadNames(executable)); panel.SetStarSkillNames(skillNames); }
         catch (Exception error) { LogException("Skill names", error); }
+        try
+        {
+            panel.SetBuffCatalog(await Task.Run(() => new JdBuffCatalog(JdAssistantCatalogResources.Read("buff_str.txt", System.Text.Encoding.Unicode),
+                JdAssistantCatalogResources.Read("essentialbuff.txt", System.Text.Encoding.Unicode))));
+        }
+        catch (Exception error) { LogException("Buff catalog", error); }
     }
 
     void Tick()
@@ -196,9 +206,12 @@ public sealed partial class JdMainOverlay : IDisposable
             panel.SetStars(read.Stars, read.Slots, true);
             if (read.Skills != null) panel.SetSkills(read.Skills);
             var (server, name, level) = panel.TitleOptions;
-            // The server label needs the zone and server list readers (JdSessionReader.TryReadZone,
-            // JdServerCatalog.Name); until they exist it stays empty and Compose leaves it out.
-            title.Update(process.MainWindowHandle, character, read.Level, server, name, level, "");
+            // An unread zone or unlisted server leaves the label empty and Compose leaves it out.
+            var serverName = "";
+            if (server)
+                try { if (session.TryReadZone(character, out var zone)) serverName = servers.Name(zone) ?? ""; }
+                catch (Exception error) { LogException("Server name", error); }
+            title.Update(process.MainWindowHandle, character, read.Level, server, name, level, serverName);
         }
         catch (Exception error) { LogException("Overlay refresh", error); }
         finally { refreshing = false; }

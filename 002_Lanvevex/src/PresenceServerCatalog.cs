@@ -105,7 +105,7 @@ public sealed class PresenceServerCatalog
 				}
 			}
 		}
-		else foreach (var line in text.Split('\n'))
+		else foreach (var line in text.TrimStart('\uFEFF').Split('\n'))
 		{
 			var fields = line.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
 			// SYJH's second field groups replicas for one zone: '*'-separated ports, a colon, then the host.
@@ -123,6 +123,9 @@ public sealed class PresenceServerCatalog
 		// Record equality drops entries where zone, name, host and port are all identical.
 		return [.. all.Distinct()];
 	}
+
+	/// <summary>The name listed for a zone; replicas share it.</summary>
+	public string? Name(int zone) => servers.FirstOrDefault(s => s.Zone == zone)?.Name;
 
 	/// <summary>Reports the sole server matched by live endpoints, never an executable path claim.</summary>
 	public PresenceServer? Connected(IEnumerable<PresenceEndpoint> endpoints)

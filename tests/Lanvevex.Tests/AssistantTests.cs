@@ -8,7 +8,7 @@ public class AssistantTests : IDisposable
     public void Dispose() => Directory.Delete(root, true);
 
     /// <summary>Game memory: blocks written at fixed addresses; a read must fall inside one block.</summary>
-    sealed class GameMemory : IJdMemory
+    internal sealed class GameMemory : IJdMemory
     {
         readonly Dictionary<long, byte[]> blocks = [];
         public void Write(long address, byte[] bytes) => blocks[address] = bytes;
@@ -26,10 +26,10 @@ public class AssistantTests : IDisposable
         }
     }
 
-    const long Image = 0x140000000, Context = 0x200000, Player = 0x300000, Core = 0x400000, Text = 0x500000;
+    internal const long Image = 0x140000000, Context = 0x200000, Player = 0x300000, Core = 0x400000, Text = 0x500000;
 
     /// <summary>The character chain JdCharacterReader follows from the image's root pointer.</summary>
-    static GameMemory InGame(int roleId, string name)
+    internal static GameMemory InGame(int roleId, string name)
     {
         var memory = new GameMemory();
         memory.Pointer(Image + JdMainProfile.GamePointerRva, Context);
