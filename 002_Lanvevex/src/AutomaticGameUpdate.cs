@@ -18,6 +18,19 @@ namespace Lanvevex
         /// is newer. Server {a=3} against an empty local map gives true.
         /// </summary>
         public static bool IsNewer(IReadOnlyDictionary<string, int> server, IReadOnlyDictionary<string, int> local) => server.Any(p => p.Value > local.GetValueOrDefault(p.Key, -1));
+        /// <summary>
+        /// Applies differences only unless verification is requested. Without a baseline a full
+        /// repair runs once per target; the key stays in blocked only when that repair fails.
+        /// </summary>
+        public async System.Threading.Tasks.Task Apply(bool verify, ISet<string> blocked, IProgress<TransferProgress> progress, CancellationToken ct)
+        {
+            try { _ = await CpwService.Run(Game, Config, Root, Url, true, progress, ct, null, differencesOnly: !verify); }
+            catch (CpwBaselineRequiredException) when (!verify && blocked.Add(Key))
+            {
+                _ = await CpwService.Run(Game, Config, Root, Url, true, progress, ct);
+                _ = blocked.Remove(Key);
+            }
+        }
         public async System.Threading.Tasks.Task<bool> Available(CancellationToken ct)
         {
             Dictionary<string, int> local = [];

@@ -58,9 +58,8 @@ public partial class GameLibrary:UserControl{
  public bool AutomaticRepairBlocked(AutomaticGameUpdate target)=>attemptedBaselineRepairs.Contains(target.Key);
  /// <summary>Silently apply an update to one installation.</summary>
  public async Task RunAutomatic(AutomaticGameUpdate target,bool verify=false){Host.transferGame=target.Game;try{
-  // Automatic runs apply differences only unless verification is requested. Without a baseline
-  // a full repair is attempted once per target; afterwards the target is blocked.
-  await Host.GameOperation(async(progress,ct)=>{try{await CpwService.Run(target.Game,target.Config,target.Root,target.Url,true,progress,ct,null,differencesOnly:!verify);}catch(CpwBaselineRequiredException)when(!verify&&attemptedBaselineRepairs.Add(target.Key)){await CpwService.Run(target.Game,target.Config,target.Root,target.Url,true,progress,ct);}return target.Root;},_=>Info(),false,true,verify?"Verification":"Update",target.Root);
+  // A target whose automatic full repair failed stays in attemptedBaselineRepairs and is skipped.
+  await Host.GameOperation(async(progress,ct)=>{await target.Apply(verify,attemptedBaselineRepairs,progress,ct);return target.Root;},_=>Info(),false,true,verify?"Verification":"Update",target.Root);
  }finally{Host.transferGame=null;}}
  public GameBranch SelectedBranch=>BranchChoice.SelectedItem as GameBranch??GameBranch.Live;
  /// <summary>The regular installation always remains the base. Branches stay beside it.</summary>

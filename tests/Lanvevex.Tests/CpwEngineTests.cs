@@ -132,6 +132,20 @@ public class CpwEngineTests : IDisposable
     }
 
     [Fact]
+    public async Task AutomaticUpdateRepairsAClientWithoutBaselineAndBlocksItOnlyWhenThatRepairFails()
+    {
+        var blocked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var failing = new AutomaticGameUpdate(game, root, null!, config with { Pid = "another-game" }, feed.Url, false);
+        await Assert.ThrowsAsync<IOException>(() => failing.Apply(false, blocked, progress, ct));
+        Assert.Equal([failing.Key], blocked);
+
+        blocked.Clear();
+        await new AutomaticGameUpdate(game, root, null!, config, feed.Url, false).Apply(false, blocked, progress, ct);
+        Assert.Empty(blocked);
+        await Ready();
+    }
+
+    [Fact]
     public async Task ListWithAnotherKeyOrServerOfAnotherGameIsRefusedAndNothingChanges()
     {
         var before = Snapshot();
