@@ -2,8 +2,9 @@
 // that cannot be had here: the LANVEVEX account API (device sign-in, sessions, one test branch,
 // launch telemetry), the game's CPW patch feed (live, and the test branch under /ptr/, each signed
 // with its own generated key), and the download, news and launcher-update hosts (static files).
-// Accounts and sessions live in memory; keys, certificate, payloads and the files to put beside
-// the launcher exe are written under Data. Settings: appsettings.json or --Name value; README.md.
+// Accounts and sessions live in memory; keys, certificate, payloads, the lists served and the files
+// to put beside the launcher exe are written under Data. Settings: appsettings.json or --Name value;
+// README.md.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -92,11 +93,26 @@ if (cfg["Client"] is { } clientSetting)
         list.Append($"{md5} /{encoded}\n");
     }
 }
+// Each feed keeps the full list of every revision it served in Data/lists/<live|ptr>/<revision>.md5;
+// for each earlier revision M it serves element/v-M.inc: "# M <revision>" and the entries changed
+// or added since M (the list format has no removals), whose payloads are this revision's.
+var incremental = new List<string>();
 void Feed(string prefix, string feedPid, RSA key)
 {
+    byte[] Signed(string text) => Encoding.UTF8.GetBytes(text + "-----BEGIN ELEMENT SIGNATURE-----\n"
+        + Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.MD5, RSASignaturePadding.Pkcs1)) + "\n");
     var text = list.ToString();
-    var signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.MD5, RSASignaturePadding.Pkcs1));
-    var files = Encoding.UTF8.GetBytes(text + "-----BEGIN ELEMENT SIGNATURE-----\n" + signature + "\n");
+    var files = Signed(text);
+    var kept = Directory.CreateDirectory(Path.Combine(data, "lists", prefix == "/" ? "live" : prefix.Trim('/'))).FullName;
+    File.WriteAllBytes(Path.Combine(kept, revision + ".md5"), files);
+    foreach (var earlier in Directory.EnumerateFiles(kept, "*.md5"))
+    {
+        if (!int.TryParse(Path.GetFileNameWithoutExtension(earlier), out int from) || from >= revision) continue;
+        var old = File.ReadAllLines(earlier).Skip(1).TakeWhile(l => !l.StartsWith("-----BEGIN ELEMENT SIGNATURE-----")).ToHashSet();
+        var inc = Signed($"# {from} {revision}\n" + string.Concat(text.Split('\n').Skip(1).Where(l => l.Length > 0 && !old.Contains(l)).Select(l => l + "\n")));
+        app.MapGet(prefix + $"element/v-{from}.inc", () => Results.Bytes(inc, "text/plain"));
+        incremental.Add(prefix + $"element/v-{from}.inc");
+    }
     app.MapGet(prefix + "info/pid", () => Results.Bytes(Encoding.UTF8.GetBytes(feedPid), "text/plain"));
     app.MapGet(prefix + "element/version", () => Results.Bytes(Encoding.UTF8.GetBytes(revision.ToString()), "text/plain"));
     app.MapGet(prefix + "element/files.md5", () => Results.Bytes(files, "text/plain"));
@@ -207,7 +223,8 @@ Console.WriteLine($"""
     LANVEVEX stand-in on {origin}{(httpPort > 0 ? $" and http://127.0.0.1:{httpPort}/" : "")} (data: {data})
     Certificate {cert.Thumbprint}{(cfg["Certificate:Path"] is null ? $", PEM {Path.Combine(data, "standin.crt")}" : "")}
     Account API {origin}launcher-api.php; test branch {branchGame}/ptr at {origin}ptr/ (PID {branchPid})
-    CPW feed {origin} revision {revision}, {blobs.Count} files; games.cpw.json Pid "{pid}", PublicKeyPem:
+    CPW feed {origin} revision {revision}, {blobs.Count} files; incremental lists: {(incremental.Count > 0 ? string.Join(", ", incremental.Order(StringComparer.Ordinal)) : "none")}
+    games.cpw.json Pid "{pid}", PublicKeyPem:
     {livePem}
     Copy beside the launcher exe: {beside}
     """);
