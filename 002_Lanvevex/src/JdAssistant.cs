@@ -149,6 +149,8 @@ namespace Lanvevex
 
 
         public Func<JdNearbyPlayer, Task<string>> SelectNearbyPlayer { get; set; }
+        /// <summary>Shows a target selection's answer where SelectNearby shows its own.</summary>
+        public void SetTargetStatus(string text) { nearbyStatus.Text = text; }
         public void SetNearbyPlayers(IReadOnlyList<JdNearbyPlayer> value) { nearby = value; RefreshNearby(); }
 
         void RefreshNearby()

@@ -47,7 +47,7 @@ public sealed partial class JdMainOverlay : IDisposable
     readonly JdGameWindowTitle title;
     readonly JdOverlayGate overlayGate = new();
     readonly JdAssistantPanel panel;
-    readonly Window window;
+    readonly Window window, hud;
     readonly DispatcherTimer timer;
     IReadOnlyDictionary<int, string> skillNames = new Dictionary<int, string>();
     HashSet<Guid> held = [];
@@ -91,6 +91,7 @@ public sealed partial class JdMainOverlay : IDisposable
         // Alt+F4 only hides the overlay while it runs.
         window.Closing += (_, e) => { if (timer!.IsEnabled) { e.Cancel = true; Close(); } };
         L.Attach(window);
+        hud = CreateHud();
         timer = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Normal, (_, _) => Tick(), Dispatcher.CurrentDispatcher);
         _ = LoadCatalogs();
         Log("Attached to JD Main; pid=" + pid);
@@ -102,6 +103,7 @@ public sealed partial class JdMainOverlay : IDisposable
         skill.Stop();
         focus.Stop();
         title.Restore();
+        hud.Close();
         window.Close();
         memory.Dispose();
         instance.Dispose();
@@ -148,8 +150,9 @@ public sealed partial class JdMainOverlay : IDisposable
             var down = Down(35);
             if (!panel.IsApplying) stop = false; else if (down && !endDown) stop = true;
             endDown = down;
-            var show = overlayGate.Step(character, gameFocused || foreground == Environment.ProcessId, down);
-            if (show && !window.IsVisible) { window.Show(); if (!placed) Place(); }
+            var focused = gameFocused || foreground == Environment.ProcessId;
+            var show = overlayGate.Step(character, focused, down);
+            if (show && !window.IsVisible) { window.Show(); if (!placed) placed = Place(window, 24); }
             else if (!show && window.IsVisible) window.Hide();
             if (character is null)
             {
@@ -172,6 +175,7 @@ public sealed partial class JdMainOverlay : IDisposable
                 nextRefresh = DateTime.UtcNow.AddSeconds(1);
                 Refresh(character);
             }
+            UpdateHud(focused, character != null);
         }
         catch (Exception error) { LogException("Overlay tick", error); }
     }
@@ -224,8 +228,11 @@ public sealed partial class JdMainOverlay : IDisposable
         {
             if (id == JdAssistantPanel.FocusId) { if (panel.SendFocus != null) panel.SetFocusStatus(await panel.SendFocus()); }
             // Nearby players wait for their reader, so only monsters are offered to the cycle.
+            // Selecting a target in the game needs a bridge that the files do not give, so
+            // SelectTargetCandidate stays unset and the cycle only shows CycleTarget's answer
+            // ("No matching target.") in the panel's target status.
             else if (id == JdAssistantPanel.TargetCycleId)
-                await panel.CycleTarget([], monsters.TryRead(character, out var list) ? list : [], monsters.TryReadCurrent(character, out var target) ? target : 0);
+                panel.SetTargetStatus(await panel.CycleTarget([], monsters.TryRead(character, out var list) ? list : [], monsters.TryReadCurrent(character, out var target) ? target : 0));
             else await panel.ApplyHotkey(id);
         }
         catch (Exception error) { LogException("Hotkey", error); }
@@ -264,13 +271,16 @@ public sealed partial class JdMainOverlay : IDisposable
         }
     }
 
-    /// <summary>Puts the overlay over the game window's top left corner the first time it shows.</summary>
-    void Place()
+    /// <summary>
+    /// Puts a shown window over the game window, 24 below its top and x right of its left edge; the
+    /// overlay goes there the first time it shows. False when the game window cannot be read.
+    /// </summary>
+    bool Place(Window target, double x)
     {
-        if (!GetWindowRect(process.MainWindowHandle, out var rect) || PresentationSource.FromVisual(window)?.CompositionTarget is not { } target) return;
-        var corner = target.TransformFromDevice.Transform(new Point(rect.Left, rect.Top));
-        window.Left = corner.X + 24; window.Top = corner.Y + 24;
-        placed = true;
+        if (!GetWindowRect(process.MainWindowHandle, out var rect) || PresentationSource.FromVisual(target)?.CompositionTarget is not { } device) return false;
+        var corner = device.TransformFromDevice.Transform(new Point(rect.Left, rect.Top));
+        target.Left = corner.X + x; target.Top = corner.Y + 24;
+        return true;
     }
 
     /// <summary>
