@@ -114,10 +114,11 @@ public partial class MainWindow
         InitializeLauncherUpdateDetection();
         L.Changed += () => { if (messagePopup?.IsOpen == true) messagePopup.Child = BuildMessages(); if (noticeToast?.IsOpen == true) { noticeToast.IsOpen = false; noticeToast.IsOpen = true; } };
         Closed += (_,_) => noticeTimer.Stop();
-        // Only status texts that have a translation are recorded, and a text already present as a
-        // notice detail is skipped. Activity keeps the newest 300 entries: inserting at 0 and
+        // Each new status text is recorded once: outside English the rendered translation that L's
+        // watch sets after the source text is skipped, and a text already present as a notice
+        // detail is skipped. Activity keeps the newest 300 entries: inserting at 0 and
         // removing index 300 drops the oldest.
-        var descriptor=DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty,typeof(TextBlock)); descriptor.AddValueChanged(Status,(_,_)=>{if(L.Translate(Status.Text)==Status.Text)return; string text=Status.Text; if(!messages.Any(n=>n.Detail==text)){AddNotice("activity:"+text,"LANVEVEX Launcher",text); activity.Insert(0,(DateTime.Now,L.T(text))); if(activity.Count>300)activity.RemoveAt(300);}});
+        var descriptor=DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty,typeof(TextBlock)); descriptor.AddValueChanged(Status,(_,_)=>{if(L.Code!="en-US"&&L.Translate(Status.Text)==Status.Text)return; string text=Status.Text; if(!messages.Any(n=>n.Detail==text)){AddNotice("activity:"+text,"LANVEVEX Launcher",text); activity.Insert(0,(DateTime.Now,L.T(text))); if(activity.Count>300)activity.RemoveAt(300);}});
         toastTimer.Tick+=(_,_)=>noticeToast!.IsOpen=false; noticeTimer.Tick+=async(_,_)=>await PollNotices();
         Loaded+=async(_,_)=>{await noticeController.InitializeAsync(); noticeTimer.Start(); await PollNotices();};
         Closed += async (_, _) => { automaticLifetime.Cancel(); tray?.Dispose(); await noticeController.CloseAsync().AsTask(); };
