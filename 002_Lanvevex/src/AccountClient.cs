@@ -68,11 +68,11 @@ public sealed record AccountClientSession(string AccountId, string GameId, strin
         } catch (InvalidOperationException) {
             return new AccountClientState(false, false, null);
         } catch (System.ComponentModel.Win32Exception) {
-            return new AccountClientState(true, false, null, L.T("Client process access unavailable; zone cannot be detected."), null, null, JdMainProfile.GameId);
+            return new AccountClientState(true, false, null, L.T("Client process access unavailable; zone cannot be detected."), null, null, GameId);
         } catch (IOException) {
-            return new AccountClientState(true, false, null, null, null, null, JdMainProfile.GameId);
+            return new AccountClientState(true, false, null, null, null, null, GameId);
         } catch (UnauthorizedAccessException) {
-            return new AccountClientState(true, false, null, L.T("Client process access unavailable; zone cannot be detected."), null, null, JdMainProfile.GameId);
+            return new AccountClientState(true, false, null, L.T("Client process access unavailable; zone cannot be detected."), null, null, GameId);
         }
     }
 

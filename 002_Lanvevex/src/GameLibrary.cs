@@ -224,7 +224,7 @@ public partial class GameLibrary:UserControl{
    {
     // A result that arrives after the user has switched games is discarded.
     if(SelectedGame?.Id!=game.Id)return;
-    NewsItems.ItemsSource=news;EmptyNews.Visibility=news.Length==0?Visibility.Visible:Visibility.Collapsed;NewsItems.ToolTip=null;
+    NewsItems.ItemsSource=news;EmptyNews.Visibility=news.Length==0?Visibility.Visible:Visibility.Collapsed;EmptyNews.ToolTip=null;
    });
   }
   catch
@@ -232,7 +232,7 @@ public partial class GameLibrary:UserControl{
    // A failed fetch is evicted, so the next refresh retries instead of awaiting the faulted task
    // again.
    newsCache.Remove(game.Id+"|"+fallback);
-   await Dispatcher.InvokeAsync(()=>{if(SelectedGame?.Id==game.Id)EmptyNews.ToolTip="News could not be loaded. Open the news page using the link below.";});
+   await Dispatcher.InvokeAsync(()=>{if(SelectedGame?.Id!=game.Id)return;NewsItems.ItemsSource=null;EmptyNews.Visibility=Visibility.Visible;EmptyNews.ToolTip="News could not be loaded. Open the news page using the link below.";});
   }
  }
  /// <summary>An actual successful integrity/no-patch result is required before Play.</summary>

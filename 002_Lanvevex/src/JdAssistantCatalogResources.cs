@@ -49,7 +49,9 @@ public static class JdAssistantCatalogResources
                 return result;
             }
             // With no loose file, each direct subfolder holding both name.cfg and its .pkx is
-            // tried as a packed bundle, and the first match returns.
+            // tried as a packed bundle, and the first match returns. A language with no folder has
+            // none.
+            if (!Directory.Exists(Path.GetDirectoryName(path))) return "";
             foreach (var child in Directory.EnumerateDirectories(Path.GetDirectoryName(path)!, "*", SearchOption.TopDirectoryOnly))
             {
                 var packed = Path.Combine(child, name + ".cfg");
@@ -61,9 +63,11 @@ public static class JdAssistantCatalogResources
                     return cache[owner];
                 var archiveStamp = Stamp(archive);
                 // The archive is unpacked only when it is unseen or its stamp changed. One unpack
-                // caches every type 1 .cfg entry under its own folder-and-name key.
+                // caches every type 1 .cfg entry under its own folder-and-name key, and drops the
+                // entry the old archive gave, so each bundle keeps one key.
                 if (!archiveKeys.TryGetValue(packed, out var containerKey) || !containerKey.EndsWith("|" + archiveStamp, StringComparison.Ordinal))
                 {
+                    if (owner != null) { cache.Remove(owner); owner = null; }
                     var bytes = await File.ReadAllBytesAsync(archive).ConfigureAwait(false);
                     var root = new AngelicaArchive(bytes).Root;
                     foreach (var entry in root.Descendants.Where(entry => entry.Type == 1 && entry.Name.EndsWith(".cfg", StringComparison.OrdinalIgnoreCase)))
@@ -75,7 +79,8 @@ public static class JdAssistantCatalogResources
                     archiveKeys[packed] = containerKey = packed.ToUpperInvariant() + "|" + archiveStamp;
                 }
                 var bundleKey = owner ?? packed.ToUpperInvariant() + "|" + Language + "|" + packedStamp;
-                return cache[bundleKey];
+                // An archive without this entry leaves the next folder to try.
+                if (cache.TryGetValue(bundleKey, out var bundled)) return bundled;
             }
             return "";
         }

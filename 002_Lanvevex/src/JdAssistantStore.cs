@@ -168,7 +168,7 @@ public sealed class JdAssistantStore(string root, int roleId)
         }
         // Together with the gear and card check below, this keeps plan ids unique across all three
         // plan kinds.
-        if (value.StarPlans.Any(x => value.Plans.Any(y => y.Id == x.Id) || value.CardPlans.Any(y => y.Id == x.Id))) throw new InvalidDataException("Invalid star plan.");
+        if (value.StarPlans.Any(x => value.Plans.Any(y => y?.Id == x.Id) || value.CardPlans.Any(y => y.Id == x.Id))) throw new InvalidDataException("Invalid star plan.");
         var gearTriggers = new HashSet<int>();
         var gearPlanIds = new HashSet<Guid>();
         foreach (var plan in value.Plans)

@@ -132,7 +132,7 @@ public sealed class JdCardExecutor
         while (DateTime.UtcNow < until)
         {
             await Task.Delay(100);
-            if (Snapshot(character).Any(x => x.Location == (fromBag ? JdCardLocation.Active : JdCardLocation.Bag) && x.Index == target && x.RuntimeAddress == source.RuntimeAddress && x.TemplateId == source.TemplateId))
+            if (Snapshot(character, true).Any(x => x.Location == (fromBag ? JdCardLocation.Active : JdCardLocation.Bag) && x.Index == target && x.RuntimeAddress == source.RuntimeAddress && x.TemplateId == source.TemplateId))
             {
                 JdMainOverlay.Log("pid=" + _process.Id + " card confirmed template=" + source.TemplateId + " target=" + target);
                 return;
@@ -142,12 +142,12 @@ public sealed class JdCardExecutor
     }
 
     /// <summary>
-    /// Throws instead of returning a stale list. It also refreshes UnlockedSlots and EmptyBagSlots
-    /// on the reader.
+    /// Throws instead of returning a stale list; a confirmation poll gets an empty list for a
+    /// rejected read and reads again. It also refreshes UnlockedSlots and EmptyBagSlots on the reader.
     /// </summary>
-    IReadOnlyList<JdCard> Snapshot(JdCharacter expected)
+    IReadOnlyList<JdCard> Snapshot(JdCharacter expected, bool polling = false)
     {
         if (!_mainVisible() || _process.HasExited || !_characters.TryRead(out JdCharacter? actual) || actual != expected) throw new InvalidOperationException("Plan stopped because the character or window changed.");
-        return _cards.TryRead(expected, out IReadOnlyList<JdCard>? cards) ? cards : throw new InvalidOperationException("Cards changed. Plan stopped.");
+        return _cards.TryRead(expected, out IReadOnlyList<JdCard>? cards) ? cards : polling ? [] : throw new InvalidOperationException("Cards changed. Plan stopped.");
     }
 }

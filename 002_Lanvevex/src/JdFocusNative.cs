@@ -78,8 +78,9 @@ sealed class JdFocusNative(Process process)
         var wanted = character is not null && options.Enabled;
         // Nothing to switch off if it was never switched on.
         if (!wanted && !enabled) { status("Focus fire disabled."); return; }
-        // A new role gets a fresh nonce and resets the received counter.
-        if (character?.RoleId != role) { role = character?.RoleId ?? 0; nonce = (uint)System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue); received = 0; }
+        // A new role gets a fresh nonce and resets the received counter; with no character the
+        // last role and nonce stay, so the disable reaches the session that was enabled.
+        if (character is not null && character.RoleId != role) { role = character.RoleId; nonce = (uint)System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue); received = 0; }
         next = DateTime.UtcNow.AddMilliseconds(500); enabled = wanted;
         // Operation 0 keeps focus active, 3 disables it; Poll catches its own exceptions.
         _ = Poll(character, options, status, (uint)(wanted ? 0 : 3));

@@ -164,9 +164,9 @@ public sealed class JdGearExecutor
                 var code = await JdGearNative.SwapBatch(process.MainWindowHandle, requests.ToArray());
                 JdMainOverlay.Log($"pid={process.Id} gear batch group={groups} commands={requests.Count} " +
                     $"code={code} dispatchMs={dispatchClock.Elapsed.TotalMilliseconds:F1}");
-                // Only code 2 counts as success. Any other code ends gear swapping, and the pet,
-                // wardrobe and title steps still run.
-                if (code != 2) break;
+                // Only code 2 counts as success. Any other code stops the plan, as the wardrobe
+                // and title steps do.
+                if (code != 2) throw new InvalidOperationException(string.Format(L.T("Gear swap stopped (code {0})."), code));
                 // The next batch is planned from the predicted layout, not from a fresh read.
                 layout = JdGearBatchPlanner.Predict(layout, initial, exchanges);
                 changed += requests.Count;

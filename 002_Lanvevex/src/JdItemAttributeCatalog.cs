@@ -29,6 +29,6 @@ public static class JdItemAttributeCatalog {
         JdStarPropertyCatalog.Update(text);
         JdSoulstoneDescription.Update(text);
         // A client file that does not yield 44 names leaves the current names in place.
-        string[] values=ReadNames(text); if(values.Length==44)names=values;
+        string[] values=Parse(text); if(values.Length==44)names=values;
     }
 }

@@ -110,7 +110,7 @@ public sealed class JdSkillReader
         var bytes = output.ToArray();
         if (bytes.Length < 2 || bytes[0] != 0xff || bytes[1] != 0xfe)
             throw new InvalidDataException("Unsupported skill-name encoding.");
-        var text = Encoding.Unicode.GetString(bytes);
+        var text = Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
         var result = new Dictionary<int,string>();
         foreach (Match match in Regex.Matches(text, "(?m)^\\s*(\\d+)\\s+\"([^\"\\r\\n]*)\""))
             if (int.TryParse(match.Groups[1].Value, out var raw) && raw > 0 && raw % 10 == 0)

@@ -71,7 +71,7 @@ internal sealed class JdSkillNative
         castAllowed = allowed && character is not null && !suspend;
         enabledGear = gearSkills;
         castCallback = pending;
-        if (!listening)
+        if (!listening && !stopped)
         {
             ComponentDispatcher.ThreadFilterMessage += OnCast;
             listening = true;

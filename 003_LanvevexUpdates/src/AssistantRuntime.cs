@@ -36,16 +36,21 @@ public static class AssistantRuntime
             return Path.Combine(cache, "LANVEVEX Launcher.exe");
         }
         Directory.CreateDirectory(cacheRoot); string staging = Path.Combine(cacheRoot, "preparing-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(staging);
-        foreach (var file in files)
+        try
         {
-            // Each copy is rehashed against the source hash taken earlier, so a file edited
-            // between hashing and copying aborts the entry.
-            string destination = Under(staging, file); Directory.CreateDirectory(Path.GetDirectoryName(destination)!); File.Copy(Under(source, file), destination); if (Release.Hash(destination) != hashes[file]) throw new IOException("Assistant runtime changed while copying.");
+            foreach (var file in files)
+            {
+                // Each copy is rehashed against the source hash taken earlier, so a file edited
+                // between hashing and copying aborts the entry.
+                string destination = Under(staging, file); Directory.CreateDirectory(Path.GetDirectoryName(destination)!); File.Copy(Under(source, file), destination); if (Release.Hash(destination) != hashes[file]) throw new IOException("Assistant runtime changed while copying.");
+            }
+            // Staging is moved in whole so a cache folder only ever appears complete; if another
+            // process won the move, its copy is verified instead.
+            try { Directory.Move(staging, cache); }
+            catch (IOException) when (Directory.Exists(cache)) { foreach (var file in files) if (Release.Hash(Under(cache, file)) != hashes[file]) throw new IOException("Assistant runtime cache failed verification."); }
         }
-        // Staging is moved in whole so a cache folder only ever appears complete; if another
-        // process won the move, its copy is verified instead.
-        try { Directory.Move(staging, cache); }
-        catch (IOException) when (Directory.Exists(cache)) { foreach (var file in files) if (Release.Hash(Under(cache, file)) != hashes[file]) throw new IOException("Assistant runtime cache failed verification."); }
+        // A staging folder left by a failed copy or a lost move is removed.
+        finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
         return Path.Combine(cache, "LANVEVEX Launcher.exe");
     }
 }

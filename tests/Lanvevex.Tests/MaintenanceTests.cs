@@ -125,7 +125,7 @@ public sealed class MaintenanceTests : IDisposable
     }
 
     [Fact]
-    public void DependencyCheckReportsAMissingImportAndAWrongArchitectureDll()
+    public void DependencyCheckReportsAMissingImportAWrongArchitectureAndAnUnreadableDll()
     {
         // A managed AnyCPU image is a 32-bit PE that imports mscoree.dll.
         string exe = Path.Combine(root, "element/elementclient.exe");
@@ -139,6 +139,12 @@ public sealed class MaintenanceTests : IDisposable
 
         File.Copy(typeof(object).Assembly.Location, Path.Combine(root, "element/mscoree.dll"));
         Assert.Equal([new DependencyIssue("mscoree.dll", "elementclient.exe", "Wrong DLL architecture", false)], ClientDependencies.Check(exe, root, system).Issues);
+
+        // A local DLL whose import names a path is reported, not thrown out of the whole check.
+        byte[] malformed = File.ReadAllBytes(exe), name = Encoding.ASCII.GetBytes("mscoree.dll\0");
+        Encoding.ASCII.GetBytes("ms/").CopyTo(malformed, malformed.AsSpan().IndexOf(name));
+        File.WriteAllBytes(Path.Combine(root, "element/mscoree.dll"), malformed);
+        Assert.Equal([new DependencyIssue("mscoree.dll", "elementclient.exe", "Unreadable DLL", false)], ClientDependencies.Check(exe, root, system).Issues);
     }
 
     [Fact]
@@ -196,14 +202,29 @@ public sealed class MaintenanceTests : IDisposable
     [Fact]
     public async Task AssistantCatalogIsReadFromAClientBundle()
     {
-        string bundle = Path.Combine(root, "element/Res/en-US/pack");
-        Write("element/Res/en-US/pack/item_desc.txt.cfg", [0]);
-        string text = "\"Attribute\"\r\n";
-        string seed = Path.Combine(root, "seed.pck"), pkx = Path.Combine(bundle, "item_desc.txt.pkx");
+        string bundle = Path.Combine(root, "element/Res/en-US/pack"), client = Path.Combine(root, "element/elementclient64.exe");
+        string seed = Path.Combine(root, "seed.pck");
         PckInventory.For("jd-reborn").CreateEmpty(seed);
-        using (var empty = new AngelicaArchive(seed, "jd-reborn"))
-            await empty.Rebuild(pkx, new Dictionary<string, string> { ["item_desc.txt.cfg"] = Write("desc.raw", Encoding.Unicode.GetBytes(text)), ["icons/a.dds"] = Write("icon.raw", [1]) }, CancellationToken.None);
+        async Task Pack(string name, Dictionary<string, string> entries)
+        {
+            string built = Path.Combine(root, Guid.NewGuid().ToString("N") + ".pkx");
+            using (var empty = new AngelicaArchive(seed, "jd-reborn")) await empty.Rebuild(built, entries, CancellationToken.None);
+            Write("element/Res/en-US/pack/" + name + ".cfg", [0]);
+            File.Copy(built, Path.Combine(bundle, name + ".pkx"), true);
+        }
+        string text = "\"Attribute\"\r\n";
+        await Pack("item_desc.txt", new() { ["item_desc.txt.cfg"] = Write("desc.raw", Encoding.Unicode.GetBytes(text)), ["icons/a.dds"] = Write("icon.raw", [1]) });
+        Assert.Equal(text, await JdAssistantCatalogResources.ReadClient(client, "item_desc.txt"));
 
-        Assert.Equal(text, await JdAssistantCatalogResources.ReadClient(Path.Combine(root, "element/elementclient64.exe"), "item_desc.txt"));
+        // A client update that replaces the archive is read anew, and every later read keeps it.
+        string updated = "\"Attribute\"\r\n\"Defence\"\r\n";
+        await Pack("item_desc.txt", new() { ["item_desc.txt.cfg"] = Write("desc2.raw", Encoding.Unicode.GetBytes(updated)) });
+        Assert.Equal(updated, await JdAssistantCatalogResources.ReadClient(client, "item_desc.txt"));
+        Assert.Equal(updated, await JdAssistantCatalogResources.ReadClient(client, "item_desc.txt"));
+
+        // A bundle without the entry and a client without the language folder give no text.
+        await Pack("buff_str.txt", new() { ["icons/b.dds"] = Write("icon2.raw", [2]) });
+        Assert.Equal("", await JdAssistantCatalogResources.ReadClient(client, "buff_str.txt"));
+        Assert.Equal("", await JdAssistantCatalogResources.ReadClient(Path.Combine(root, "other/elementclient64.exe"), "item_desc.txt"));
     }
 }

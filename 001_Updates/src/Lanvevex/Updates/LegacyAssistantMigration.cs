@@ -41,7 +41,11 @@ public static class LegacyAssistantMigration
         // The assistant command line must have exactly five tokens: executable, flag, game pid,
         // game start ticks and game image path.
         if(args.Length!=5||args[1]!="--jd-main-overlay"||!int.TryParse(args[2],out var pid)||!long.TryParse(args[3],out var gameTicks))return false;
-        using var game=Process.GetProcessById(pid);
+        // A game that has exited fails the identity check too, so its assistant is never skipped
+        // as if it had exited itself.
+        Process found;
+        try{found=Process.GetProcessById(pid);}catch(ArgumentException){throw new IOException("Assistant game identity changed; update deferred.");}
+        using var game=found;
         var gameStart=game.StartTime.ToUniversalTime();
         // The game's pid, start time and path must match, so an assistant pointing at a reused pid
         // is not relaunched against the wrong game.
